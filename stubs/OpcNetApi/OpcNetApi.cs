@@ -93,7 +93,7 @@ namespace Opc.Da
     public class Subscription
     {
         readonly Server                   server;
-        readonly Timer                    timer;
+        readonly Timer                    timer;      //  held so that the update timer is not collected
         readonly Dictionary<string,object> reported = new Dictionary<string,object>();   //  last value reported per item
         public   string                   Name;
         public   Item[]                   Items    = new Item[0];

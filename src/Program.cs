@@ -98,10 +98,8 @@ namespace OPCConsole
                 opc_items[i].ItemName   =  opc_itemname;
             }
             Console.WriteLine( "OPC items OLD: \"{0}\"", opc_items.ToString() );
-            Opc.Da.Item[] new_opc_items;
             // The items returned by the server replace the requested ones.
-            new_opc_items = opc_group.AddItems( opc_items );
-            opc_items     = new_opc_items;
+            opc_items = opc_group.AddItems( opc_items );
             Console.WriteLine( "OPC items NEW: \"{0}\"", opc_items.ToString() );
 
             Console.WriteLine("OPC group \"{0}\" now contains {1} items:\r\n{2}", opc_group.Name, opc_group.Items.Length, opc_group.ToString() );

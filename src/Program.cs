@@ -144,7 +144,7 @@ namespace OPCConsole
         }
 
         //
-        // Busy loop to stay alive infinitely; i.e. as long as GMM keeps us startd
+        // Busy loop to stay alive infinitely; i.e. as long as GMM keeps us started
         //
         private static void LoopForever()
         {
@@ -159,7 +159,7 @@ namespace OPCConsole
                 } else {
                     Console.WriteLine();
                     Console.Write( "{0} ", now );
-                    before = now;      // of YYYY-MM-DD HH:MM stamp each minute
+                    before = now;      // One YYYY-MM-DD HH:MM stamp each minute
                 }
                 // Keeps the main thread alive; values arrive only through the DataChanged
                 // callback.
